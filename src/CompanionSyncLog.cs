@@ -21,8 +21,8 @@ internal static class CompanionSyncLog
         int? projectId = null,
         string? clientInstanceId = null,
         long? contextSequence = null,
-        string? processInstanceId = null,
-        string? path = null)
+        string? processInstance = null,
+        string? detail = null)
     {
         // Setting the environment variable to exactly "1" turns all logging off.
         if (string.Equals(
@@ -42,14 +42,14 @@ internal static class CompanionSyncLog
                 Directory.CreateDirectory(Path.GetDirectoryName(LogPath)!);
                 var entry = JsonSerializer.Serialize(new
                 {
-                    utc = DateTime.UtcNow,
+                    loggedUtc = DateTime.UtcNow,
                     eventName,
                     status,
                     projectId,
                     clientInstanceSuffix = Suffix(clientInstanceId),
                     contextSequence,
-                    processInstanceId,
-                    pathFingerprint = Fingerprint(path),
+                    processInstanceId = processInstance,
+                    pathFingerprint = Fingerprint(detail),
                 });
                 File.AppendAllText(LogPath, entry + Environment.NewLine);
                 TrimIfNeeded();
@@ -74,7 +74,7 @@ internal static class CompanionSyncLog
     /// The path is logged only as an uppercase-normalised SHA-256 hex digest, so equal paths can be
     /// correlated without recording the path itself.
     /// </summary>
-    private static string? Fingerprint(string? path)
+    internal static string? Fingerprint(string? path)
     {
         if (string.IsNullOrWhiteSpace(path))
         {
