@@ -410,7 +410,7 @@ internal sealed class CompanionServer : IDisposable
                 {
                     // The body's incident id takes precedence, and the header is the fallback. If
                     // the body cannot be read at all, request is null and only the header is used.
-                    WorklogDiagnostics.Write("WorklogCreation", "request_validation", "rejected", null, null, request?.IncidentId ?? context.Request.Headers["X-Assist-Incident-Id"], "invalid_request", reportDate: DateTime.Today);
+                    WorklogDiagnostics.Write("WorklogCreation", "request_validation", "rejected", null, null, request?.IncidentId ?? context.Request.Headers["X-Assist-Incident-Id"], "invalid_request", today: DateTime.Today);
                     context.Response.StatusCode = 400;
                     await WriteJsonAsync(context.Response, new { message = "A project name and Worklog path are required." }).ConfigureAwait(false);
                     return;
@@ -427,7 +427,7 @@ internal sealed class CompanionServer : IDisposable
                 var request = await ReadJsonAsync<IndexedFileRequest>(context.Request).ConfigureAwait(false);
                 if (request is not { ProjectId: not null } || string.IsNullOrWhiteSpace(request.FullPath))
                 {
-                    WorklogDiagnostics.Write("WorklogCreation", "request_validation", "rejected", request?.ProjectId, null, request?.IncidentId ?? context.Request.Headers["X-Assist-Incident-Id"], "invalid_request", reportDate: DateTime.Today);
+                    WorklogDiagnostics.Write("WorklogCreation", "request_validation", "rejected", request?.ProjectId, null, request?.IncidentId ?? context.Request.Headers["X-Assist-Incident-Id"], "invalid_request", today: DateTime.Today);
                     context.Response.StatusCode = 400;
                     await WriteJsonAsync(context.Response, new { message = "A project ID and indexed Worklog path are required." }).ConfigureAwait(false);
                     return;

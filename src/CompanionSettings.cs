@@ -105,10 +105,7 @@ internal sealed class CompanionSettings
     {
         FileWeightTargetDocumentCount = Math.Clamp(settings.TargetDocumentCount, MinimumFileWeightTargetDocumentCount, MaximumFileWeightTargetDocumentCount);
         FileWeightTargetKilobytes = Math.Clamp(settings.TargetKilobytes, MinimumFileWeightTargetKilobytes, MaximumFileWeightTargetKilobytes);
-        // CountPercent is clamped to 0..DefaultFileWeightTargetKilobytes, which is 100 here, so a
-        // change to that default also moves this upper bound; GetFileWeightSettings clamps to
-        // 0..100 on read regardless.
-        FileWeightCountPercent = Math.Clamp(settings.CountPercent, 0, DefaultFileWeightTargetKilobytes);
+        FileWeightCountPercent = Math.Clamp(settings.CountPercent, 0, 100);
     }
 
     public string GetProjectBasePath(int? projectId)

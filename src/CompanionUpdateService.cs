@@ -123,8 +123,8 @@ dgAwVojIKJLTTNC6sTg+lOkCAwEAAQ==
                 throw new InvalidOperationException("The update package is unexpectedly large.");
             }
 
-            await using (var source = await response.Content.ReadAsStreamAsync(cancellationToken))
-            await using (var destination = new FileStream(packagePath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, true))
+            using (var source = await response.Content.ReadAsStreamAsync(cancellationToken))
+            using (var destination = new FileStream(packagePath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, true))
             {
                 var buffer = new byte[81920];
                 long totalBytes = 0;
@@ -141,7 +141,7 @@ dgAwVojIKJLTTNC6sTg+lOkCAwEAAQ==
                 }
             }
 
-            await using var packageStream = File.OpenRead(packagePath);
+            using var packageStream = File.OpenRead(packagePath);
             var actualHash = Convert.ToHexString(await SHA256.HashDataAsync(packageStream, cancellationToken));
             // FromHexString accepts either case, so the lowercase or uppercase hex in the manifest
             // compares byte-for-byte with the computed digest.
@@ -300,7 +300,7 @@ finally {
 """;
     }
 
-    private static void VerifyPackageLayout(string packagePath)
+    internal static void VerifyPackageLayout(string packagePath)
     {
         using var archive = ZipFile.OpenRead(packagePath);
         var containsCompanion = false;

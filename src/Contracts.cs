@@ -3,7 +3,7 @@ namespace Assist_Companion;
 /// <summary>
 /// PendingSync carries a rename that still needs completing afterwards.
 /// </summary>
-internal sealed record RenameProjectFolderResult(bool Succeeded, string Message, PendingFolderRename? PendingSync);
+internal sealed record RenameProjectFolderResult(bool Succeeded, string Message, PendingFolderRename? PendingSync = null);
 
 internal sealed class CompleteFolderRenameRequest
 {
@@ -35,7 +35,7 @@ internal sealed record WorklogOperationResult(
     bool Succeeded,
     bool AlreadyExists,
     string Message,
-    string ItemPath,
+    string? ItemPath = null,
     int? ProjectItemId = null,
     string? FullPath = null);
 

@@ -46,8 +46,8 @@ internal static class IndexedEntryRenameService
                 StringComparison.OrdinalIgnoreCase))
             .Select(candidate => new FolderPathUpdate(
                 ProjectItemId: candidate.Item.ProjectItemId,
-                OldItemPath: candidate.Item.ItemPath?.Trim() ?? "",
-                NewItemPath: ProjectItemPathResolver.ToPortablePath(destinationPath, fullBasePath)))
+                ExpectedItemPath: candidate.Item.ItemPath?.Trim() ?? "",
+                ItemPath: ProjectItemPathResolver.ToPortablePath(destinationPath, fullBasePath)))
             .ToList();
         // At most 100 item updates are allowed; the plan fails rather than truncating the list.
         if (items.Count > 100)
@@ -95,8 +95,8 @@ internal static class IndexedEntryRenameService
             var destinationItemPath = Path.Combine(destinationPath, relativeItemPath);
             items.Add(new FolderPathUpdate(
                 ProjectItemId: item.ProjectItemId,
-                OldItemPath: item.ItemPath?.Trim() ?? "",
-                NewItemPath: ProjectItemPathResolver.ToPortablePath(destinationItemPath, fullBasePath)));
+                ExpectedItemPath: item.ItemPath?.Trim() ?? "",
+                ItemPath: ProjectItemPathResolver.ToPortablePath(destinationItemPath, fullBasePath)));
         }
         if (items.Count > 100)
             return Failed("The folder contains more than 100 tracked Project Items and cannot be renamed through Assist.");

@@ -1063,7 +1063,7 @@ internal sealed class MainForm : Form
 					}
 					if (entry.IsDirectory)
 					{
-						return complexity.Folders.TryGetValue(entry.RelativePath, out var folder)
+						return complexity.Folders.TryGetValue(entry.RelativePath.Replace('/', '\\'), out var folder)
 							? entry with { ComplexityScore = folder.Score, Complexity = folder }
 							: entry;
 					}
@@ -2412,7 +2412,7 @@ internal sealed class MainForm : Form
 			_updateValueLabel.Text = "Installing update…";
 			_updateService.StartInstaller(installerPath);
 			ReportActivity("A verified Companion update was downloaded. Restarting to install it.");
-			BeginInvoke(Application.Exit);
+			BeginInvoke(new Action(Application.Exit));
 		}
 		catch (Exception ex)
 		{

@@ -6,7 +6,7 @@ namespace Assist_Companion;
 internal sealed class ProjectDocumentReportForm : Form
 {
     [DllImport("user32.dll")]
-    private static extern IntPtr SendMessage(IntPtr window, uint message, IntPtr wParam, IntPtr lParam);
+    private static extern nint SendMessage(nint window, uint message, nint wParam, nint lParam);
 
     [DllImport("user32.dll")]
     private static extern int GetScrollPos(IntPtr window, int bar);

@@ -62,7 +62,7 @@ internal sealed class MoveProjectItemRequest
     public string NewItemPath { get; init; }
 }
 
-internal sealed record MoveProjectItemResult(bool Succeeded, string Message, string ItemPath);
+internal sealed record MoveProjectItemResult(bool Succeeded, string Message, string? ItemPath = null);
 
 internal sealed class RenameProjectFolderRequest
 {

@@ -41,12 +41,12 @@ internal static class WorklogDiagnostics
         int? projectItemId = null,
         string? incidentId = null,
         string? reason = null,
-        DateTime? detectedDate = null,
-        DateTime? expectedDate = null,
+        DateTime? filenameDate = null,
+        DateTime? today = null,
         string? path = null,
         bool? templateAvailable = null,
         bool? folderAvailable = null,
-        bool? alreadyExists = null,
+        bool? alreadyExisted = null,
         Exception? exception = null)
     {
         // Only the exact value "1" disables logging.
@@ -68,7 +68,7 @@ internal static class WorklogDiagnostics
                 // paths.
                 var entry = JsonSerializer.Serialize(new
                 {
-                    atUtc = DateTime.UtcNow,
+                    loggedUtc = DateTime.UtcNow,
                     @event = eventName,
                     stage,
                     status,
@@ -76,12 +76,12 @@ internal static class WorklogDiagnostics
                     projectItemId,
                     incidentId = NormalizeIncidentId(incidentId),
                     reason,
-                    detectedDate = FormatDate(detectedDate),
-                    expectedDate = FormatDate(expectedDate),
+                    detectedDate = FormatDate(filenameDate),
+                    expectedDate = FormatDate(today),
                     pathFingerprint = Fingerprint(path),
                     templateAvailable,
                     folderAvailable,
-                    alreadyExists,
+                    alreadyExists = alreadyExisted,
                     exceptionType = exception?.GetType().Name,
                     exceptionCode = exception?.HResult
                 }, JsonOptions);

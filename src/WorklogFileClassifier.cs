@@ -10,8 +10,8 @@ namespace Assist_Companion;
 internal static class WorklogFileClassifier
 {
     /// <summary>
-    /// Compared against the directory part of RelativePath, so it only matches Windows-style
-    /// separators.
+    /// Compared against the directory part of RelativePath with its separators turned into
+    /// backslashes, so it matches on every OS.
     /// </summary>
     internal const string WorklogFolderRelativePath = @"100_Admin\WorkLogs";
 
@@ -52,7 +52,7 @@ internal static class WorklogFileClassifier
     private static bool IsInWorklogFolder(LocalFileEntry entry)
     {
         return string.Equals(
-            Path.GetDirectoryName(entry.RelativePath),
+            Path.GetDirectoryName(entry.RelativePath)?.Replace('/', '\\'),
             WorklogFolderRelativePath,
             StringComparison.OrdinalIgnoreCase);
     }

@@ -6,10 +6,9 @@ namespace Assist_Companion;
 /// <summary>Decides which project-folder paths count as protected dated Worklogs.</summary>
 internal static partial class WorklogPathPolicy
 {
-    [GeneratedRegex(
+    private static readonly Regex DatedWorklogPattern = new(
         @"^(?<date>\d{4}_\d{2}_\d{2})_work_log\.md$",
-        RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
-    private static partial Regex DatedWorklogPattern();
+        RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
     /// <summary>
     /// True only for a real-dated file directly in 100_Admin\WorkLogs under the project root.
@@ -38,7 +37,7 @@ internal static partial class WorklogPathPolicy
             return false;
         }
 
-        var match = DatedWorklogPattern().Match(relative[2]);
+        var match = DatedWorklogPattern.Match(relative[2]);
         return match.Success
             && DateTime.TryParseExact(
                 match.Groups["date"].Value,

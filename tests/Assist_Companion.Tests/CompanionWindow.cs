@@ -1,0 +1,196 @@
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using Assist_Companion;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Assist_Companion.Tests;
+
+/// <summary>
+/// Starts the real MainForm as Program.Main does, on its own STA thread under Application.Run,
+/// with settings in a fresh XDG_CONFIG_HOME, and calls its HTTP API as the web app does.
+/// </summary>
+internal sealed class CompanionWindow : IDisposable
+{
+    public const string Origin = "https://assist.synefen.net";
+    public const string Url = "http://127.0.0.1:48173/";
+    public const int ProjectId = 7;
+    public const string ClientId = "tab-one";
+
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
+    private readonly Thread _thread;
+    private long _sequence;
+
+    /// <summary>
+    /// The configure step runs on the loaded settings before the window reads them.
+    /// </summary>
+    public CompanionWindow(Action<CompanionSettings, string>? configure = null, string? configFolder = null)
+    {
+        ConfigFolder = configFolder ?? NewFolder();
+        BasePath = Directory.CreateDirectory(Path.Combine(NewFolder(), "Project")).FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigFolder);
+        if (configure is not null)
+        {
+            var settings = CompanionSettings.Load();
+            configure(settings, BasePath);
+            settings.Save();
+        }
+
+        var shown = new ManualResetEventSlim();
+        _thread = new Thread(() =>
+        {
+            Form = new MainForm();
+            Form.Shown += (_, _) => shown.Set();
+            Application.Run(Form);
+        });
+        _thread.SetApartmentState(ApartmentState.STA);
+        _thread.Start();
+        Assert.True(shown.Wait(TimeSpan.FromSeconds(60)), "The window did not show.");
+    }
+
+    public MainForm Form { get; private set; } = null!;
+    public string ConfigFolder { get; }
+    public string BasePath { get; }
+    public string? Token { get; private set; }
+    public string? ContextToken { get; private set; }
+    public string SettingsPath => Path.Combine(ConfigFolder, "Assist Companion", "settings.json");
+    public string StubLog => Path.Combine(ConfigFolder, "assist-companion-stubs.log");
+
+    public static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "assist-tests", Guid.NewGuid().ToString("N"))).FullName;
+
+    public T OnUi<T>(Func<T> action) => (T)Form.Invoke(action);
+
+    public void OnUi(Action action) => Form.Invoke(action);
+
+    public T Control<T>(string name) where T : System.Windows.Forms.Control
+        => OnUi(() => (T)Form.Controls.Find(name, true).Single());
+
+    public void Click(string buttonName) => OnUi(() => ((Button)Form.Controls.Find(buttonName, true).Single()).PerformClick());
+
+    public string Text(string controlName) => OnUi(() => Form.Controls.Find(controlName, true).Single().Text);
+
+    /// <summary>
+    /// Clicks a button whose handler opens a modal dialog, and answers the dialog of that title
+    /// from a UI-thread timer once it is open.
+    /// </summary>
+    public void ClickAndAnswer(Action click, string dialogTitle, Action<Form> answer)
+    {
+        OnUi(() =>
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (_, _) =>
+            {
+                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == dialogTitle && form.Visible);
+                if (dialog is not null)
+                {
+                    timer.Dispose();
+                    answer(dialog);
+                }
+            };
+            timer.Start();
+        });
+        OnUi(click);
+    }
+
+    /// <summary>
+    /// Answers a message box by its button text; Mono shows it as a form of its own.
+    /// </summary>
+    public static void Press(Form dialog, string buttonText)
+        => dialog.Controls.OfType<Button>().Single(button => button.Text.Replace("&", "") == buttonText).PerformClick();
+
+    public async Task<(HttpStatusCode Status, JsonElement Body)> Send(string method, string path, object? body = null, bool context = true, string clientId = ClientId, string? origin = Origin)
+    {
+        using var request = new HttpRequestMessage(new HttpMethod(method), Url + path.TrimStart('/'));
+        if (origin is not null) request.Headers.Add("Origin", origin);
+        if (Token is not null) request.Headers.Add("X-Assist-Companion-Token", Token);
+        request.Headers.Add("X-Assist-Client-Id", clientId);
+        if (context && ContextToken is not null)
+        {
+            request.Headers.Add("X-Assist-Context-Token", ContextToken);
+            request.Headers.Add("X-Assist-Project-Id", ProjectId.ToString());
+        }
+
+        if (body is not null || method != "GET")
+        {
+            request.Content = new StringContent(JsonSerializer.Serialize(body ?? new { }), Encoding.UTF8, "application/json");
+        }
+
+        using var response = await Http.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        return (response.StatusCode, JsonDocument.Parse(text.Length == 0 ? "{}" : text).RootElement.Clone());
+    }
+
+    /// <summary>
+    /// Pairs through the window's own Allow button and collects the token.
+    /// </summary>
+    public async Task Pair()
+    {
+        var requestId = Guid.NewGuid().ToString("N");
+        Assert.Equal(HttpStatusCode.OK, (await Send("POST", "api/pair/request", new { requestId })).Status);
+        Click("_approvePairingButton");
+        var (_, status) = await Send("GET", "api/pair/status?requestId=" + requestId);
+        Token = status.GetProperty("token").GetString();
+        Assert.NotNull(Token);
+    }
+
+    /// <summary>
+    /// Pairs, takes control and sends a project context naming this computer.
+    /// </summary>
+    public async Task<JsonElement> Connect(params object[] items)
+    {
+        if (Token is null) await Pair();
+        Assert.Equal(HttpStatusCode.OK, (await Send("POST", "api/control/take", context: false)).Status);
+        var (status, body) = await SendContext(items);
+        Assert.Equal(HttpStatusCode.OK, status);
+        ContextToken = body.GetProperty("contextToken").GetString();
+        return body;
+    }
+
+    public Task<(HttpStatusCode Status, JsonElement Body)> SendContext(object[] items, int projectId = ProjectId, string clientId = ClientId)
+        => Send("POST", "api/project-context", new
+        {
+            projectId,
+            projectName = "Demo",
+            computerName = Environment.MachineName,
+            clientInstanceId = clientId,
+            contextSequence = ++_sequence,
+            items,
+        }, context: false, clientId: clientId);
+
+    public static object Item(int id, string name, string path) => new { projectItemId = id, itemName = name, itemPath = path };
+
+    public string WriteFile(string relativePath, string text = "text")
+    {
+        var path = Path.Combine(BasePath, relativePath);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    public static void WaitUntil(Func<bool> condition, string because)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, because);
+            Thread.Sleep(100);
+        }
+    }
+
+    public void Dispose()
+    {
+        if (_thread.IsAlive)
+        {
+            try
+            {
+                Form.BeginInvoke(new Action(Form.Close));
+            }
+            catch (InvalidOperationException)
+            {
+            }
+
+            _thread.Join(TimeSpan.FromSeconds(30));
+        }
+    }
+}
