@@ -13,6 +13,12 @@ namespace Assist_Companion.Tests;
 /// </summary>
 internal sealed class CompanionWindow : IDisposable
 {
+    /// <summary>
+    /// Settings that tests save without a window go to a temporary folder too.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void UseTemporarySettings() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NewFolder());
+
     public const string Origin = "https://assist.synefen.net";
     public const string Url = "http://127.0.0.1:48173/";
     public const int ProjectId = 7;
@@ -38,21 +44,31 @@ internal sealed class CompanionWindow : IDisposable
         }
 
         var shown = new ManualResetEventSlim();
+        Exception? failure = null;
         _thread = new Thread(() =>
         {
-            Form = new MainForm();
-            Form.Shown += (_, _) => shown.Set();
-            Application.Run(Form);
+            try
+            {
+                Form = new MainForm();
+                Form.Shown += (_, _) => shown.Set();
+                Application.Run(Form);
+            }
+            catch (Exception exception)
+            {
+                failure = exception;
+                shown.Set();
+            }
         });
         _thread.SetApartmentState(ApartmentState.STA);
         _thread.Start();
         Assert.True(shown.Wait(TimeSpan.FromSeconds(60)), "The window did not show.");
+        Assert.Null(failure);
     }
 
     public MainForm Form { get; private set; } = null!;
     public string ConfigFolder { get; }
     public string BasePath { get; }
-    public string? Token { get; private set; }
+    public string? Token { get; set; }
     public string? ContextToken { get; private set; }
     public string SettingsPath => Path.Combine(ConfigFolder, "Assist Companion", "settings.json");
     public string StubLog => Path.Combine(ConfigFolder, "assist-companion-stubs.log");
@@ -64,40 +80,34 @@ internal sealed class CompanionWindow : IDisposable
     public void OnUi(Action action) => Form.Invoke(action);
 
     public T Control<T>(string name) where T : System.Windows.Forms.Control
-        => OnUi(() => (T)Form.Controls.Find(name, true).Single());
+        => (T)Form.Controls.Find(name, true).Single();
 
-    public void Click(string buttonName) => OnUi(() => ((Button)Form.Controls.Find(buttonName, true).Single()).PerformClick());
+    public void Click(string buttonName) => OnUi(() => Control<Button>(buttonName).PerformClick());
 
     public string Text(string controlName) => OnUi(() => Form.Controls.Find(controlName, true).Single().Text);
 
     /// <summary>
-    /// Clicks a button whose handler opens a modal dialog, and answers the dialog of that title
-    /// from a UI-thread timer once it is open.
+    /// On the UI thread only, as inside OnUi or OpenDialog.
     /// </summary>
-    public void ClickAndAnswer(Action click, string dialogTitle, Action<Form> answer)
-    {
-        OnUi(() =>
-        {
-            var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += (_, _) =>
-            {
-                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == dialogTitle && form.Visible);
-                if (dialog is not null)
-                {
-                    timer.Dispose();
-                    answer(dialog);
-                }
-            };
-            timer.Start();
-        });
-        OnUi(click);
-    }
+    public Button ButtonWithText(string text) => All(Form).OfType<Button>().Single(button => button.Text == text);
 
     /// <summary>
-    /// Answers a message box by its button text; Mono shows it as a form of its own.
+    /// Starts something that opens a modal dialog without waiting for it, and returns the dialog
+    /// once it shows. A message box is a form of its own under Mono.
     /// </summary>
-    public static void Press(Form dialog, string buttonText)
-        => dialog.Controls.OfType<Button>().Single(button => button.Text.Replace("&", "") == buttonText).PerformClick();
+    public Form OpenDialog(Action open, string title)
+    {
+        Form.BeginInvoke(open);
+        Form? dialog = null;
+        WaitUntil(() => (dialog = OnUi(() => Application.OpenForms.Cast<Form>().LastOrDefault(form => form != Form && form.Visible && form.Text == title))) is not null, "The dialog " + title + " did not open.");
+        return dialog!;
+    }
+
+    public void Press(Form dialog, string buttonText)
+        => OnUi(() => All(dialog).OfType<Button>().First(button => button.Text.Replace("&", "") == buttonText).PerformClick());
+
+    public static IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control parent)
+        => parent.Controls.Cast<System.Windows.Forms.Control>().SelectMany(child => All(child).Prepend(child));
 
     public async Task<(HttpStatusCode Status, JsonElement Body)> Send(string method, string path, object? body = null, bool context = true, string clientId = ClientId, string? origin = Origin)
     {

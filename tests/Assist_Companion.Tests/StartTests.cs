@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 
 namespace Assist_Companion.Tests;
 
@@ -22,10 +23,18 @@ public sealed class StartTests
     [Fact]
     public void FailedListenIsReportedAndTheWindowStays()
     {
-        using var first = new CompanionWindow();
-        using var second = new CompanionWindow();
-        Assert.Contains("Local connection could not start", second.Text("_activityTextBox"));
-        Assert.Equal("Could not start local connection", second.Text("_connectionValueLabel"));
-        Assert.True(second.OnUi(() => second.Form.Visible));
+        var portHolder = new TcpListener(IPAddress.Loopback, 48173);
+        portHolder.Start();
+        try
+        {
+            using var window = new CompanionWindow();
+            Assert.Contains("Local connection could not start", window.Text("_activityTextBox"));
+            Assert.Equal("Could not start local connection", window.Text("_connectionValueLabel"));
+            Assert.True(window.OnUi(() => window.Form.Visible));
+        }
+        finally
+        {
+            portHolder.Stop();
+        }
     }
 }
