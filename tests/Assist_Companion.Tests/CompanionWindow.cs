@@ -49,7 +49,11 @@ internal sealed class CompanionWindow : IDisposable
         {
             try
             {
+                // Mono's WindowsFormsSynchronizationContext posts through one control made on the
+                // first UI thread of the process, so each test window's awaits resume on its own.
+                WindowsFormsSynchronizationContext.AutoInstall = false;
                 Form = new MainForm();
+                SynchronizationContext.SetSynchronizationContext(new FormContext(Form));
                 Form.Shown += (_, _) => shown.Set();
                 Application.Run(Form);
             }
@@ -71,7 +75,17 @@ internal sealed class CompanionWindow : IDisposable
     public string? Token { get; set; }
     public string? ContextToken { get; private set; }
     public string SettingsPath => Path.Combine(ConfigFolder, "Assist Companion", "settings.json");
-    public string StubLog => Path.Combine(ConfigFolder, "assist-companion-stubs.log");
+
+    /// <summary>
+    /// The lines that the stand-ins of stubs/ wrote, once there are that many; they run as
+    /// processes of their own, in any order.
+    /// </summary>
+    public string[] StubLog(int lines)
+    {
+        var path = Path.Combine(ConfigFolder, "assist-companion-stubs.log");
+        WaitUntil(() => File.Exists(path) && File.ReadAllLines(path).Length >= lines, "The stand-ins were not started.");
+        return File.ReadAllLines(path).OrderBy(line => line, StringComparer.Ordinal).ToArray();
+    }
 
     public static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "assist-tests", Guid.NewGuid().ToString("N"))).FullName;
 
@@ -203,4 +217,11 @@ internal sealed class CompanionWindow : IDisposable
             _thread.Join(TimeSpan.FromSeconds(30));
         }
     }
+}
+
+internal sealed class FormContext(System.Windows.Forms.Control control) : SynchronizationContext
+{
+    public override void Post(SendOrPostCallback callback, object? state) => control.BeginInvoke(callback, state);
+
+    public override void Send(SendOrPostCallback callback, object? state) => control.Invoke(callback, state);
 }

@@ -14,14 +14,14 @@ public sealed class ShellTests
         window.WriteFile("docs/run.sh");
 
         Assert.Equal(HttpStatusCode.OK, (await window.Send("POST", "api/explore-path", new { projectId = ProjectId, projectItemId = 1, itemPath = "docs/a.md" })).Status);
-        Assert.Equal("explorer.exe /select," + doc, File.ReadAllLines(window.StubLog).Single());
+        Assert.Equal("explorer.exe /select," + doc, window.StubLog(1).Single());
 
         var (untracked, _) = await window.Send("POST", "api/open-path", new { projectId = ProjectId, projectItemId = 1, itemPath = "docs/other.md" });
         Assert.Equal(HttpStatusCode.BadRequest, untracked);
         var (script, body) = await window.Send("POST", "api/open-path", new { projectId = ProjectId, projectItemId = 2, itemPath = "docs/run.sh" });
         Assert.Equal(HttpStatusCode.BadRequest, script);
         Assert.Equal("Executable and script paths are not allowed", body.GetProperty("message").GetString());
-        Assert.Single(File.ReadAllLines(window.StubLog));
+        Assert.Single(window.StubLog(1));
     }
 
     [Fact]
@@ -40,8 +40,8 @@ public sealed class ShellTests
 
         Assert.Equal(HttpStatusCode.BadRequest, (await window.Send("POST", "api/explore-indexed-file", new { projectId = ProjectId, fullPath = "/etc/passwd" })).Status);
         Assert.Equal(
-            new[] { "notepad.exe " + script, "explorer.exe /select," + program, "explorer.exe /select," + doc, "explorer.exe " + Path.GetDirectoryName(doc) },
-            File.ReadAllLines(window.StubLog));
+            new[] { "notepad.exe " + script, "explorer.exe /select," + program, "explorer.exe /select," + doc, "explorer.exe " + Path.GetDirectoryName(doc) }.OrderBy(line => line, StringComparer.Ordinal),
+            window.StubLog(4));
         var shellLog = File.ReadAllLines(ShellDiagnostics.LogPath);
         Assert.Equal(4, shellLog.Length);
         Assert.All(shellLog, line => Assert.Contains("\"status\":\"succeeded\"", line));
