@@ -8,8 +8,8 @@ using Assist_Companion;
 namespace Assist_Companion.Tests;
 
 /// <summary>
-/// Starts the real MainForm as Program.Main does, on its own STA thread under Application.Run,
-/// with settings in a fresh XDG_CONFIG_HOME, and calls its HTTP API as the web app does.
+/// Starts the real MainForm on an STA thread under Application.Run, with settings in a fresh
+/// XDG_CONFIG_HOME, and calls its HTTP API as the web app does.
 /// </summary>
 internal sealed class CompanionWindow : IDisposable
 {
@@ -25,7 +25,13 @@ internal sealed class CompanionWindow : IDisposable
     public const string ClientId = "tab-one";
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
-    private readonly Thread _thread;
+
+    /// <summary>
+    /// One STA thread runs the message loop for every test window, as Program.Main's does for its
+    /// one window: Mono's Windows Forms keeps state of the first UI thread, and windows on a
+    /// series of UI threads now and then never showed.
+    /// </summary>
+    private static readonly System.Windows.Forms.Control UiThread = StartUiThread();
     private long _sequence;
 
     /// <summary>
@@ -44,29 +50,13 @@ internal sealed class CompanionWindow : IDisposable
         }
 
         var shown = new ManualResetEventSlim();
-        Exception? failure = null;
-        _thread = new Thread(() =>
+        UiThread.Invoke(new Action(() =>
         {
-            try
-            {
-                // Mono's WindowsFormsSynchronizationContext posts through one control made on the
-                // first UI thread of the process, so each test window's awaits resume on its own.
-                WindowsFormsSynchronizationContext.AutoInstall = false;
-                Form = new MainForm();
-                SynchronizationContext.SetSynchronizationContext(new FormContext(Form));
-                Form.Shown += (_, _) => shown.Set();
-                Application.Run(Form);
-            }
-            catch (Exception exception)
-            {
-                failure = exception;
-                shown.Set();
-            }
-        });
-        _thread.SetApartmentState(ApartmentState.STA);
-        _thread.Start();
+            Form = new MainForm();
+            Form.Shown += (_, _) => shown.Set();
+            Form.Show();
+        }));
         Assert.True(shown.Wait(TimeSpan.FromSeconds(60)), "The window did not show.");
-        Assert.Null(failure);
     }
 
     public MainForm Form { get; private set; } = null!;
@@ -202,26 +192,31 @@ internal sealed class CompanionWindow : IDisposable
         }
     }
 
+    /// <summary>
+    /// Closing the window disposes its server, so the next window can listen on the port.
+    /// </summary>
     public void Dispose()
     {
-        if (_thread.IsAlive)
+        if (!Form.IsDisposed)
         {
-            try
-            {
-                Form.BeginInvoke(new Action(Form.Close));
-            }
-            catch (InvalidOperationException)
-            {
-            }
-
-            _thread.Join(TimeSpan.FromSeconds(30));
+            Form.Invoke(new Action(Form.Close));
         }
     }
-}
 
-internal sealed class FormContext(System.Windows.Forms.Control control) : SynchronizationContext
-{
-    public override void Post(SendOrPostCallback callback, object? state) => control.BeginInvoke(callback, state);
-
-    public override void Send(SendOrPostCallback callback, object? state) => control.Invoke(callback, state);
+    private static System.Windows.Forms.Control StartUiThread()
+    {
+        System.Windows.Forms.Control? control = null;
+        var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            control = new System.Windows.Forms.Control();
+            _ = control.Handle;
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return control!;
+    }
 }
