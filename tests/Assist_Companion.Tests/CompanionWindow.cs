@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -27,11 +28,12 @@ internal sealed class CompanionWindow : IDisposable
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
 
     /// <summary>
-    /// One STA thread runs the message loop for every test window, as Program.Main's does for its
-    /// one window: Mono's Windows Forms keeps state of the first UI thread, and windows on a
+    /// One STA thread runs Application.Run for each test window in turn, as Program.Main does for
+    /// its one window: Mono's Windows Forms keeps state of the first UI thread, and windows on a
     /// series of UI threads now and then never showed.
     /// </summary>
-    private static readonly System.Windows.Forms.Control UiThread = StartUiThread();
+    private static readonly BlockingCollection<Action> UiThread = StartUiThread();
+    private readonly ManualResetEventSlim _closed = new();
     private long _sequence;
 
     /// <summary>
@@ -50,13 +52,27 @@ internal sealed class CompanionWindow : IDisposable
         }
 
         var shown = new ManualResetEventSlim();
-        UiThread.Invoke(new Action(() =>
+        Exception? failure = null;
+        UiThread.Add(() =>
         {
-            Form = new MainForm();
-            Form.Shown += (_, _) => shown.Set();
-            Form.Show();
-        }));
+            try
+            {
+                Form = new MainForm();
+                Form.Shown += (_, _) => shown.Set();
+                Application.Run(Form);
+            }
+            catch (Exception exception)
+            {
+                failure = exception;
+                shown.Set();
+            }
+            finally
+            {
+                _closed.Set();
+            }
+        });
         Assert.True(shown.Wait(TimeSpan.FromSeconds(60)), "The window did not show.");
+        Assert.Null(failure);
     }
 
     public MainForm Form { get; private set; } = null!;
@@ -197,26 +213,25 @@ internal sealed class CompanionWindow : IDisposable
     /// </summary>
     public void Dispose()
     {
-        if (!Form.IsDisposed)
+        if (!_closed.IsSet)
         {
-            Form.Invoke(new Action(Form.Close));
+            Form.BeginInvoke(new Action(Form.Close));
+            _closed.Wait(TimeSpan.FromSeconds(30));
         }
     }
 
-    private static System.Windows.Forms.Control StartUiThread()
+    private static BlockingCollection<Action> StartUiThread()
     {
-        System.Windows.Forms.Control? control = null;
-        var ready = new ManualResetEventSlim();
+        var work = new BlockingCollection<Action>();
         var thread = new Thread(() =>
         {
-            control = new System.Windows.Forms.Control();
-            _ = control.Handle;
-            ready.Set();
-            Application.Run();
+            foreach (var run in work.GetConsumingEnumerable())
+            {
+                run();
+            }
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        ready.Wait();
-        return control!;
+        return work;
     }
 }
