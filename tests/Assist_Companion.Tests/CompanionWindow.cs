@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -28,12 +27,11 @@ internal sealed class CompanionWindow : IDisposable
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
 
     /// <summary>
-    /// One STA thread runs Application.Run for each test window in turn, as Program.Main does for
-    /// its one window: Mono's Windows Forms keeps state of the first UI thread, and windows on a
-    /// series of UI threads now and then never showed.
+    /// One STA thread runs one Application.Run loop for every test window: Mono's Windows Forms
+    /// keeps state of the first UI thread, windows on a series of UI threads now and then never
+    /// showed, and a loop per window now and then did not end when its window closed.
     /// </summary>
-    private static readonly BlockingCollection<Action> UiThread = StartUiThread();
-    private readonly ManualResetEventSlim _closed = new();
+    private static readonly System.Windows.Forms.Control UiThread = StartUiThread();
     private long _sequence;
 
     /// <summary>
@@ -52,27 +50,13 @@ internal sealed class CompanionWindow : IDisposable
         }
 
         var shown = new ManualResetEventSlim();
-        Exception? failure = null;
-        UiThread.Add(() =>
+        UiThread.Invoke(new Action(() =>
         {
-            try
-            {
-                Form = new MainForm();
-                Form.Shown += (_, _) => shown.Set();
-                Application.Run(Form);
-            }
-            catch (Exception exception)
-            {
-                failure = exception;
-                shown.Set();
-            }
-            finally
-            {
-                _closed.Set();
-            }
-        });
+            Form = new MainForm();
+            Form.Shown += (_, _) => shown.Set();
+            Form.Show();
+        }));
         Assert.True(shown.Wait(TimeSpan.FromSeconds(60)), "The window did not show.");
-        Assert.Null(failure);
     }
 
     public MainForm Form { get; private set; } = null!;
@@ -213,25 +197,34 @@ internal sealed class CompanionWindow : IDisposable
     /// </summary>
     public void Dispose()
     {
-        if (!_closed.IsSet)
+        if (!Form.IsDisposed)
         {
-            Form.BeginInvoke(new Action(Form.Close));
-            _closed.Wait(TimeSpan.FromSeconds(30));
+            Form.Invoke(new Action(Form.Close));
         }
     }
 
-    private static BlockingCollection<Action> StartUiThread()
+    /// <summary>
+    /// The loop is ended when the test host exits; Mono does not end a thread that waits inside it.
+    /// </summary>
+    private static System.Windows.Forms.Control StartUiThread()
     {
-        var work = new BlockingCollection<Action>();
+        System.Windows.Forms.Control? control = null;
+        var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
-            foreach (var run in work.GetConsumingEnumerable())
-            {
-                run();
-            }
+            control = new System.Windows.Forms.Control();
+            _ = control.Handle;
+            ready.Set();
+            Application.Run();
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        return work;
+        ready.Wait();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            control!.BeginInvoke(new Action(Application.ExitThread));
+            thread.Join(TimeSpan.FromSeconds(10));
+        };
+        return control!;
     }
 }
