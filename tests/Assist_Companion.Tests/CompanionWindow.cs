@@ -88,7 +88,7 @@ internal sealed class CompanionWindow : IDisposable
 
     public void Click(string buttonName) => OnUi(() => Control<Button>(buttonName).PerformClick());
 
-    public string Text(string controlName) => OnUi(() => Form.Controls.Find(controlName, true).Single().Text);
+    public string Text(string controlName) => OnUi(() => Control<System.Windows.Forms.Control>(controlName).Text);
 
     /// <summary>
     /// On the UI thread only, as inside OnUi or OpenDialog.
