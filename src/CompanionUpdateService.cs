@@ -80,7 +80,8 @@ dgAwVojIKJLTTNC6sTg+lOkCAwEAAQ==
                 manifest.PackageUrl ?? string.Empty,
                 manifest.Sha256 ?? string.Empty,
                 manifest.ReleaseNotes ?? string.Empty);
-            using var rsa = RSA.Create();
+            // net48's RSA.Create() has no PSS; RSACng verifies it, on Windows only (not under Mono).
+            using RSA rsa = Environment.OSVersion.Platform == PlatformID.Win32NT ? new RSACng() : RSA.Create();
             rsa.ImportFromPem(UpdatePublicKey);
             return rsa.VerifyData(
                 Encoding.UTF8.GetBytes(payload),
