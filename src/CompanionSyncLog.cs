@@ -52,7 +52,7 @@ internal static class CompanionSyncLog
                     pathFingerprint = Fingerprint(detail),
                 });
                 File.AppendAllText(LogPath, entry + Environment.NewLine);
-                TrimIfNeeded();
+                TrimIfNeeded(LogPath);
             }
         }
         catch
@@ -101,15 +101,15 @@ internal static class CompanionSyncLog
     /// <summary>
     /// Once the file exceeds 256 KiB (262,144 bytes), it is rewritten with only its last 500 lines.
     /// </summary>
-    private static void TrimIfNeeded()
+    internal static void TrimIfNeeded(string path)
     {
-        var file = new FileInfo(LogPath);
+        var file = new FileInfo(path);
         if (!file.Exists || file.Length <= MaximumLogBytes)
         {
             return;
         }
 
-        var lines = File.ReadLines(LogPath).TakeLast(500).ToArray();
-        File.WriteAllLines(LogPath, lines);
+        var lines = File.ReadLines(path).TakeLast(500).ToArray();
+        File.WriteAllLines(path, lines);
     }
 }

@@ -9,8 +9,6 @@ namespace Assist_Companion;
 /// </summary>
 internal static class ShellDiagnostics
 {
-    private const long MaximumLogBytes = 262_144;
-    private const int RetainedLineCount = 500;
     private static readonly object Sync = new();
 
     public static string LogPath =>
@@ -53,10 +51,7 @@ internal static class ShellDiagnostics
                     exceptionType = exception?.GetType().Name,
                 });
                 File.AppendAllText(LogPath, entry + Environment.NewLine);
-                if (new FileInfo(LogPath).Length > MaximumLogBytes)
-                {
-                    File.WriteAllLines(LogPath, File.ReadLines(LogPath).TakeLast(RetainedLineCount).ToArray());
-                }
+                CompanionSyncLog.TrimIfNeeded(LogPath);
             }
         }
         catch
