@@ -978,7 +978,10 @@ internal sealed class MainForm : Form
 	/// </summary>
 	private void RefreshFileIndex()
 	{
-		if (_currentProjectId is null)
+		// A Base path that another project also uses stays locked out, as SetProjectContext left
+		// it, until the conflict is corrected.
+		if (_currentProjectId is null ||
+			_settings.FindOtherProjectUsingBasePath(_currentProjectId.Value, _settings.GetProjectBasePath(_currentProjectId)) is not null)
 		{
 			return;
 		}

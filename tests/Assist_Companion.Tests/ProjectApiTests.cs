@@ -38,6 +38,7 @@ public sealed class ProjectApiTests
             settings.SetProjectBasePath(9, Path.Combine(basePath, "..", "Shared"));
         });
         window.WriteFile("docs/a.md");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(window.BasePath, "..", "Shared")).FullName, "b.md"), "shared");
         var context = await window.Connect(Item(1, "Doc", "docs/a.md"), Item(2, "Gone", "docs/gone.md"), Item(3, "Escape", "../outside.md"));
 
         Assert.Equal("verified", context.GetProperty("syncStatus").GetString());
@@ -56,6 +57,10 @@ public sealed class ProjectApiTests
         var (conflict, body) = await window.SendContext([], projectId: 8);
         Assert.Equal(HttpStatusCode.Conflict, conflict);
         Assert.Equal("base_path_conflict", body.GetProperty("code").GetString());
+        await Task.Delay(6000);
+        var report = window.OpenDialog(() => window.ButtonWithText("Project Document Report").PerformClick(), "Project Document Report");
+        Assert.Contains("File weight unavailable", window.OnUi(() => All(report).OfType<TextBox>().Single().Text));
+        window.Press(report, "Close");
     }
 
     [Fact]
