@@ -2245,10 +2245,6 @@ internal sealed class MainForm : Form
 		}
 
 		var basePath = _settings.GetProjectBasePath(_currentProjectId).Trim();
-		if (WorklogPathPolicy.IsProtectedFile(ProjectItemPathResolver.Resolve(request.OldItemPath, basePath), basePath))
-		{
-			return new RenameProjectFolderResult(false, "Folders containing dated Worklog files cannot be renamed.");
-		}
 		var plan = ProjectFolderRenameService.CreatePlan(
 			_currentProjectId.Value,
 			request,
@@ -2261,6 +2257,17 @@ internal sealed class MainForm : Form
 		if (!plan.Succeeded || plan.PendingSync is null)
 		{
 			return plan;
+		}
+
+		// The folder to rename is known only from the plan; it is refused when it holds an
+		// indexed dated Worklog, as ExecuteIndexedRename refuses such a folder.
+		var oldFolder = ProjectItemPathResolver.Resolve(plan.PendingSync.OldFolderPath, basePath)!;
+		if (_fileEntries.Any(entry =>
+			!entry.IsExternal && !entry.IsDirectory &&
+			WorklogPathPolicy.IsProtectedFile(entry.FullPath, basePath) &&
+			ProjectItemPathResolver.IsWithinDirectory(entry.FullPath, oldFolder)))
+		{
+			return new RenameProjectFolderResult(false, "Folders containing dated Worklog files cannot be renamed.");
 		}
 
 		var pendingSync = plan.PendingSync;

@@ -54,7 +54,13 @@ public sealed class RenameTests
         using var window = new CompanionWindow((settings, basePath) => settings.SetProjectBasePath(ProjectId, basePath));
         window.WriteFile("docs/sub/a.md");
         window.WriteFile("docs/sub/b.md");
-        await window.Connect(Item(1, "Doc", "docs/sub/a.md"), Item(2, "Other", "docs/sub/b.md"));
+        window.WriteFile("100_Admin/notes.md");
+        window.WriteFile("100_Admin/WorkLogs/2020_01_02_work_log.md");
+        await window.Connect(Item(1, "Doc", "docs/sub/a.md"), Item(2, "Other", "docs/sub/b.md"), Item(3, "Notes", "100_Admin/notes.md"));
+
+        var (worklogs, _) = await window.Send("POST", "api/project-folder/rename", new { projectId = ProjectId, projectItemId = 3, oldItemPath = "100_Admin/notes.md", newItemPath = "100_Archive/notes.md" });
+        Assert.Equal(HttpStatusCode.BadRequest, worklogs);
+        Assert.True(Directory.Exists(Path.Combine(window.BasePath, "100_Admin", "WorkLogs")));
 
         var (twoFolders, _) = await window.Send("POST", "api/project-folder/rename", new { projectId = ProjectId, projectItemId = 1, oldItemPath = "docs/sub/a.md", newItemPath = "papers/part/a.md" });
         Assert.Equal(HttpStatusCode.BadRequest, twoFolders);
