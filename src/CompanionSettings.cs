@@ -28,6 +28,11 @@ internal sealed class CompanionSettings
     public int? WindowWidth { get; set; }
     public int? WindowHeight { get; set; }
 
+    /// <summary>
+    /// Set when Load could not read an existing file; the first Save copies that file aside first.
+    /// </summary>
+    private bool _keepUnreadableFile;
+
     private static string SettingsPath =>
         Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
@@ -54,9 +59,9 @@ internal sealed class CompanionSettings
         }
         catch
         {
-            // Any read or parse failure silently yields defaults, so a corrupt file is overwritten
-            // with defaults on the next Save.
-            return new CompanionSettings();
+            // Any read or parse failure yields defaults; the next Save first copies the unreadable
+            // file to settings.json.unreadable, so what it held is not lost.
+            return new CompanionSettings { _keepUnreadableFile = true };
         }
     }
 
@@ -68,6 +73,12 @@ internal sealed class CompanionSettings
             Directory.CreateDirectory(directory);
         }
 
+        if (_keepUnreadableFile && File.Exists(SettingsPath))
+        {
+            File.Copy(SettingsPath, SettingsPath + ".unreadable", true);
+        }
+
+        _keepUnreadableFile = false;
         var json = JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true });
         var temporaryPath = SettingsPath + ".tmp";
         try

@@ -127,6 +127,8 @@ public sealed class RuleTests
         var defaults = CompanionSettings.Load();
         Assert.Empty(defaults.ProjectBasePaths);
         Assert.Equal(CompanionSettings.DefaultFileWeightCountPercent, defaults.FileWeightCountPercent);
+        defaults.Save();
+        Assert.Equal("{ not json", File.ReadAllText(settingsPath + ".unreadable"));
     }
 
     [Fact]
