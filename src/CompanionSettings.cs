@@ -226,7 +226,8 @@ internal sealed class CompanionSettings
             .ToList();
 
         if (ProjectExternalPaths.TryGetValue(projectId, out var existingPaths)
-            && existingPaths.SequenceEqual(normalizedPaths, StringComparer.OrdinalIgnoreCase))
+            ? existingPaths.SequenceEqual(normalizedPaths, StringComparer.OrdinalIgnoreCase)
+            : normalizedPaths.Count == 0)
         {
             return false;
         }

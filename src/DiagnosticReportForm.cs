@@ -233,7 +233,7 @@ internal sealed class DiagnosticReportForm : Form
                 FileName = "explorer.exe",
                 Arguments = $"\"{folder}\"",
                 UseShellExecute = false
-            });
+            })?.Dispose();
         }
         catch (Exception exception) when (exception is InvalidOperationException or IOException or UnauthorizedAccessException)
         {

@@ -131,11 +131,11 @@ internal static class IndexedEntryRenameService
             return true;
         }
 
-        // For a case-only rename the on-disk name is compared ordinally, since File.Exists cannot
-        // tell the two casings apart.
+        // For a case-only rename the on-disk name, as the folder lists it, is compared ordinally,
+        // since File.Exists cannot tell the two casings apart.
         if (isCaseOnlyRename
             && oldExists
-            && string.Equals(new FileInfo(oldPath).Name, Path.GetFileName(newPath), StringComparison.Ordinal))
+            && string.Equals(new DirectoryInfo(Path.GetDirectoryName(oldPath)!).EnumerateFiles(Path.GetFileName(oldPath)).FirstOrDefault()?.Name, Path.GetFileName(newPath), StringComparison.Ordinal))
         {
             operation.Status = "pending_sync";
             operation.Message = null;

@@ -40,6 +40,7 @@ internal sealed class MainForm : Form
 	private ProjectComplexityMetrics? _projectComplexity;
 	private DateTime? _documentReportScanUtc;
 	private Font? _projectValueBoldFont;
+	private Font? _pairingRequestBoldFont;
 	private IReadOnlyList<LocalFileEntry> _fileEntries = [];
 	private IReadOnlyList<ProjectItemValidation> _currentValidations = [];
 	private int? _currentProjectId;
@@ -357,7 +358,7 @@ internal sealed class MainForm : Form
 
 	/// <summary>
 	/// Maps the pairing status text onto the label. Any unknown status shows "No pending request".
-	/// A new bold font is created on each refresh while a request is pending.
+	/// The bold font for a pending request is created once and cached in _pairingRequestBoldFont.
 	/// </summary>
 	private void RefreshPairingInterface()
 	{
@@ -374,7 +375,7 @@ internal sealed class MainForm : Form
 			_ => "No pending request",
 		};
 		_pairingRequestValueLabel.Font = hasPendingRequest
-			? new Font(Font.FontFamily, 10F, System.Drawing.FontStyle.Bold)
+			? _pairingRequestBoldFont ??= new Font(Font.FontFamily, 10F, System.Drawing.FontStyle.Bold)
 			: Font;
 		_approvePairingButton.Enabled = hasPendingRequest;
 		_denyPairingButton.Enabled = hasPendingRequest;

@@ -109,8 +109,8 @@ internal static class ProjectFolderRenameService
         // Once in pending_sync, an existing target is taken as proof that the rename is done.
         if (string.Equals(operation.Status, "pending_sync", StringComparison.Ordinal) && newExists) { operation.Message = null; return true; }
         // A case-only rename already done shows up as the old folder existing with the new exact
-        // name.
-        if (caseOnly && oldExists && string.Equals(new DirectoryInfo(oldFolder).Name, Path.GetFileName(newFolder), StringComparison.Ordinal))
+        // name, as its parent lists it.
+        if (caseOnly && oldExists && string.Equals(new DirectoryInfo(Path.GetDirectoryName(oldFolder)!).EnumerateDirectories(Path.GetFileName(oldFolder)).FirstOrDefault()?.Name, Path.GetFileName(newFolder), StringComparison.Ordinal))
         {
             operation.Status = "pending_sync";
             operation.Message = null;

@@ -71,13 +71,14 @@ internal sealed class WebConnectionTracker
                 _reportedConnected = true;
                 raiseConnected = true;
             }
-        }
 
-        if (raiseConnected)
-        {
-            // Events are raised outside the lock so handlers may call back into this tracker
-            // without deadlocking.
-            ConnectionStateChanged?.Invoke(true);
+            if (raiseConnected)
+            {
+                // Events are raised inside the lock, so a Refresh or Reset on another thread cannot
+                // announce its change between this change and its event. The lock is re-entrant,
+                // so a handler on this thread may call back into this tracker.
+                ConnectionStateChanged?.Invoke(true);
+            }
         }
     }
 
@@ -94,11 +95,11 @@ internal sealed class WebConnectionTracker
                 _reportedConnected = false;
                 raiseDisconnected = true;
             }
-        }
 
-        if (raiseDisconnected)
-        {
-            ConnectionStateChanged?.Invoke(false);
+            if (raiseDisconnected)
+            {
+                ConnectionStateChanged?.Invoke(false);
+            }
         }
     }
 
@@ -110,11 +111,10 @@ internal sealed class WebConnectionTracker
             wasConnected = _reportedConnected;
             _reportedConnected = false;
             _lastActivityUtc = null;
-        }
-
-        if (wasConnected)
-        {
-            ConnectionStateChanged?.Invoke(false);
+            if (wasConnected)
+            {
+                ConnectionStateChanged?.Invoke(false);
+            }
         }
     }
 
