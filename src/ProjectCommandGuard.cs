@@ -1,7 +1,5 @@
 namespace Assist_Companion;
 
-using System.IO;
-
 internal static class ProjectCommandGuard
 {
     public static (ProjectItemRequest? Item, string? Error) Resolve(

@@ -1,7 +1,3 @@
-using System.IO.Compression;
-using System.Net.Http.Json;
-using System.Text.Json;
-
 namespace Assist_Companion;
 
 /// <summary>
