@@ -36,8 +36,8 @@ internal sealed class FileWeightSettingsDialog : Form
             Text = "These totals count Markdown (.md) and text (.txt) documents under the project Base. A project that reaches both totals scores 100. Folders and files show their share of the project totals."
         };
 
-        _countTarget = CreateNumeric(1, 100000, settings.TargetDocumentCount, "Total document count that scores 100");
-        _sizeTarget = CreateNumeric(1, 10000000, settings.TargetKilobytes, "Total document size in kilobytes that scores 100");
+        _countTarget = CreateNumeric(CompanionSettings.MinimumFileWeightTargetDocumentCount, CompanionSettings.MaximumFileWeightTargetDocumentCount, settings.TargetDocumentCount, "Total document count that scores 100");
+        _sizeTarget = CreateNumeric(CompanionSettings.MinimumFileWeightTargetKilobytes, CompanionSettings.MaximumFileWeightTargetKilobytes, settings.TargetKilobytes, "Total document size in kilobytes that scores 100");
         _countPercent = CreateNumeric(0, 100, settings.CountPercent, "Count weight percent");
         // Size weight is derived, not stored; only CountPercent is kept, so 30 gives a size weight
         // of 70.
@@ -63,9 +63,9 @@ internal sealed class FileWeightSettingsDialog : Form
         defaults.Click += (_, _) =>
         {
             // Setting _countPercent to 50 also sets the size weight to 50 through Balance.
-            _countTarget.Value = 20;
-            _sizeTarget.Value = 100;
-            _countPercent.Value = 50;
+            _countTarget.Value = CompanionSettings.DefaultFileWeightTargetDocumentCount;
+            _sizeTarget.Value = CompanionSettings.DefaultFileWeightTargetKilobytes;
+            _countPercent.Value = CompanionSettings.DefaultFileWeightCountPercent;
         };
 
         FlowLayoutPanel buttons = new()

@@ -50,7 +50,7 @@ internal static class IndexedEntryRenameService
                 ItemPath: ProjectItemPathResolver.ToPortablePath(destinationPath, fullBasePath)))
             .ToList();
         // At most 100 item updates are allowed; the plan fails rather than truncating the list.
-        if (items.Count > 100)
+        if (items.Count > ProjectFolderRenameService.MaximumAffectedItems)
             return Failed("More than 100 Project Items reference this file and cannot be updated through Assist.");
 
         return Ready(projectId, "file", sourcePath, destinationPath, fullBasePath, items);
@@ -98,7 +98,7 @@ internal static class IndexedEntryRenameService
                 ExpectedItemPath: item.ItemPath?.Trim() ?? "",
                 ItemPath: ProjectItemPathResolver.ToPortablePath(destinationItemPath, fullBasePath)));
         }
-        if (items.Count > 100)
+        if (items.Count > ProjectFolderRenameService.MaximumAffectedItems)
             return Failed("The folder contains more than 100 tracked Project Items and cannot be renamed through Assist.");
 
         return Ready(projectId, "folder", sourcePath, destinationPath, fullBasePath, items);

@@ -158,7 +158,7 @@ internal sealed class MainForm : Form
 			_webConnectionTracker.RecordActivity,
 			_pairing,
 			ReportActivity,
-			"http://127.0.0.1:48173/",
+			CompanionServer.Endpoint,
 			BeginProjectTransition);
 		Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
 		WireInterfaceEvents();
