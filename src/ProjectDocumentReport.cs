@@ -17,12 +17,12 @@ internal static class ProjectDocumentReport
         };
         // Each column is padded to its widest cell so that the labels, counts and sizes line up in
         // the monospaced report.
-        var lw = rows.Max(row => row.Item1.Length);
-        var vw = rows.Max(row => row.Item2.Length);
-        var sw = rows.Max(row => row.Item3.Length);
+        var labelWidth = rows.Max(row => row.Item1.Length);
+        var valueWidth = rows.Max(row => row.Item2.Length);
+        var sizeWidth = rows.Max(row => row.Item3.Length);
         foreach (var row in rows)
         {
-            builder.AppendLine($"{row.Item1.PadRight(lw)} : {row.Item2.PadRight(vw)} | {row.Item3.PadLeft(sw)}");
+            builder.AppendLine($"{row.Item1.PadRight(labelWidth)} : {row.Item2.PadRight(valueWidth)} | {row.Item3.PadLeft(sizeWidth)}");
         }
 
         builder.AppendLine();
@@ -42,10 +42,10 @@ internal static class ProjectDocumentReport
             var widest = largest.Max(row => row.Path.Length);
             // The size column is re-measured for this table only, independent of the summary table
             // above.
-            sw = largest.Max(row => row.Size.Length);
+            sizeWidth = largest.Max(row => row.Size.Length);
             foreach (var row in largest)
             {
-                builder.AppendLine($"{row.Path.PadRight(widest)} | {row.Size.PadLeft(sw)}");
+                builder.AppendLine($"{row.Path.PadRight(widest)} | {row.Size.PadLeft(sizeWidth)}");
             }
         }
 
