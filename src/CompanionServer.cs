@@ -287,8 +287,7 @@ internal sealed class CompanionServer : IDisposable
 
             if (context.Request.HttpMethod == "GET" && path == "/api/files")
             {
-                string contextMessage;
-                if (!TryValidateVerifiedContext(context.Request, out contextMessage))
+                if (!TryValidateVerifiedContext(context.Request, out var contextMessage))
                 {
                     CompanionSyncLog.Write("FileIndex", "rejected", int.TryParse(context.Request.Headers["X-Assist-Project-Id"], out var rejectedProjectId) ? rejectedProjectId : null, context.Request.Headers["X-Assist-Client-Id"], processInstance: _contextCoordinator.ProcessInstanceId);
                     await WriteSynchronizationConflictAsync(context.Response, contextMessage).ConfigureAwait(false);

@@ -82,7 +82,7 @@ internal sealed class ProjectDocumentReportForm : Form
                 var newFirstVisibleLine = (int)SendMessage(report.Handle, 0x00CE, 0, 0);
                 // 0x00B6 scrolls by the difference between the old and new positions, bringing the
                 // view back to where the reader was.
-                SendMessage(report.Handle, 0x00B6, (IntPtr)(horizontal - GetScrollPos(report.Handle, 0)), (IntPtr)(firstVisibleLine - newFirstVisibleLine));
+                SendMessage(report.Handle, 0x00B6, horizontal - GetScrollPos(report.Handle, 0), firstVisibleLine - newFirstVisibleLine);
             }
         };
         _refreshTimer.Start();

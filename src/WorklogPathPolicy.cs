@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace Assist_Companion;
 
 /// <summary>Decides which project-folder paths count as protected dated Worklogs.</summary>
-internal static partial class WorklogPathPolicy
+internal static class WorklogPathPolicy
 {
     private static readonly Regex DatedWorklogPattern = new(
         @"^(?<date>\d{4}_\d{2}_\d{2})_work_log\.md$",
