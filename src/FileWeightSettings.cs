@@ -1,7 +1,7 @@
 namespace Assist_Companion
 {
     /// <summary>
-    /// 重み付け設定。
+    /// The file weight targets and the count weight in percent.
     /// </summary>
     internal sealed record FileWeightSettings(
         int TargetDocumentCount,

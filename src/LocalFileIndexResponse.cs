@@ -1,7 +1,7 @@
 namespace Assist_Companion
 {
     /// <summary>
-    /// インデックス応答。
+    /// The file index answered to GET /api/files.
     /// </summary>
     internal sealed record LocalFileIndexResponse(
         int? ProjectId,

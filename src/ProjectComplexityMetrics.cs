@@ -1,7 +1,7 @@
 namespace Assist_Companion
 {
     /// <summary>
-    /// プロジェクトの複雑度情報。
+    /// Document counts, sizes and the weighted score of a project or one of its folders.
     /// </summary>
     internal sealed record ProjectComplexityMetrics(
         int Score,
