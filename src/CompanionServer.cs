@@ -249,7 +249,7 @@ internal sealed class CompanionServer : IDisposable
             if (context.Request.HttpMethod == "POST" && path == "/api/control/release")
             {
                 var released = _contextCoordinator.Release(context.Request.Headers["X-Assist-Client-Id"]);
-                CompanionSyncLog.Write("ControlRelease", released ? "released" : "ignored", null, context.Request.Headers["X-Assist-Client-Id"], processInstance: _contextCoordinator.ProcessInstanceId);
+                CompanionSyncLog.Write("ControlRelease", released ? "released" : "ignored", null, context.Request.Headers["X-Assist-Client-Id"], processInstanceId: _contextCoordinator.ProcessInstanceId);
                 await WriteJsonAsync(context.Response, new { released }).ConfigureAwait(false);
                 return;
             }
@@ -272,7 +272,7 @@ internal sealed class CompanionServer : IDisposable
                     : (int?)null;
                 _contextCoordinator.InvalidateContext(context.Request.Headers["X-Assist-Client-Id"]);
                 _beginProjectTransition();
-                CompanionSyncLog.Write("ProjectTransition", "started", projectId, context.Request.Headers["X-Assist-Client-Id"], processInstance: _contextCoordinator.ProcessInstanceId);
+                CompanionSyncLog.Write("ProjectTransition", "started", projectId, context.Request.Headers["X-Assist-Client-Id"], processInstanceId: _contextCoordinator.ProcessInstanceId);
                 await WriteJsonAsync(context.Response, new { cleared = true, projectId }).ConfigureAwait(false);
                 return;
             }
@@ -289,7 +289,7 @@ internal sealed class CompanionServer : IDisposable
             {
                 if (!TryValidateVerifiedContext(context.Request, out var contextMessage))
                 {
-                    CompanionSyncLog.Write("FileIndex", "rejected", int.TryParse(context.Request.Headers["X-Assist-Project-Id"], out var rejectedProjectId) ? rejectedProjectId : null, context.Request.Headers["X-Assist-Client-Id"], processInstance: _contextCoordinator.ProcessInstanceId);
+                    CompanionSyncLog.Write("FileIndex", "rejected", int.TryParse(context.Request.Headers["X-Assist-Project-Id"], out var rejectedProjectId) ? rejectedProjectId : null, context.Request.Headers["X-Assist-Client-Id"], processInstanceId: _contextCoordinator.ProcessInstanceId);
                     await WriteSynchronizationConflictAsync(context.Response, contextMessage).ConfigureAwait(false);
                     return;
                 }
@@ -397,7 +397,7 @@ internal sealed class CompanionServer : IDisposable
                 {
                     WorklogDiagnostics.Write("WorklogCreation", "verified_context", "rejected", int.TryParse(context.Request.Headers["X-Assist-Project-Id"], out var worklogProjectId) ? worklogProjectId : null, null, context.Request.Headers["X-Assist-Incident-Id"], "verified_context_mismatch", null, DateTime.Today);
                 }
-                CompanionSyncLog.Write("LocalRequest", "rejected", int.TryParse(context.Request.Headers["X-Assist-Project-Id"], out var mismatchedProjectId) ? mismatchedProjectId : null, context.Request.Headers["X-Assist-Client-Id"], processInstance: _contextCoordinator.ProcessInstanceId);
+                CompanionSyncLog.Write("LocalRequest", "rejected", int.TryParse(context.Request.Headers["X-Assist-Project-Id"], out var mismatchedProjectId) ? mismatchedProjectId : null, context.Request.Headers["X-Assist-Client-Id"], processInstanceId: _contextCoordinator.ProcessInstanceId);
                 await WriteSynchronizationConflictAsync(context.Response, contextMismatch).ConfigureAwait(false);
                 return;
             }

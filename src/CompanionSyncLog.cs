@@ -21,8 +21,8 @@ internal static class CompanionSyncLog
         int? projectId = null,
         string? clientInstanceId = null,
         long? contextSequence = null,
-        string? processInstance = null,
-        string? detail = null)
+        string? processInstanceId = null,
+        string? path = null)
     {
         // Setting the environment variable to exactly "1" turns all logging off.
         if (string.Equals(
@@ -48,8 +48,8 @@ internal static class CompanionSyncLog
                     projectId,
                     clientInstanceSuffix = Suffix(clientInstanceId),
                     contextSequence,
-                    processInstanceId = processInstance,
-                    pathFingerprint = Fingerprint(detail),
+                    processInstanceId,
+                    pathFingerprint = Fingerprint(path),
                 });
                 File.AppendAllText(LogPath, entry + Environment.NewLine);
                 TrimIfNeeded(LogPath);

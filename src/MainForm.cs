@@ -644,7 +644,7 @@ internal sealed class MainForm : Form
 			if (_currentProjectId != expectedProjectId)
 			{
 				const string message = "The active project changed while the folder browser was open. No Base path was saved.";
-				CompanionSyncLog.Write("BasePathSave", "project_changed", expectedProjectId, detail: dialog.SelectedPath);
+				CompanionSyncLog.Write("BasePathSave", "project_changed", expectedProjectId, path: dialog.SelectedPath);
 				ReportActivity(message);
 				MessageBox.Show(this, message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				return;
@@ -689,7 +689,7 @@ internal sealed class MainForm : Form
 		if (expectedProjectId is not null && _currentProjectId.Value != expectedProjectId.Value)
 		{
 			var message = "The active project changed before the Base path could be saved. No change was made.";
-			CompanionSyncLog.Write("BasePathSave", "project_changed", expectedProjectId, detail: _basePathTextBox.Text);
+			CompanionSyncLog.Write("BasePathSave", "project_changed", expectedProjectId, path: _basePathTextBox.Text);
 			ReportActivity(message);
 			MessageBox.Show(this, message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
 			return;
@@ -704,7 +704,7 @@ internal sealed class MainForm : Form
 		{
 			var message = $"That folder is already assigned to project ID {duplicateProjectId.Value}. " +
 				$"It was not assigned to {expectedProjectName ?? _currentProjectName}.";
-			CompanionSyncLog.Write("BasePathSave", "duplicate_rejected", _currentProjectId, detail: basePath);
+			CompanionSyncLog.Write("BasePathSave", "duplicate_rejected", _currentProjectId, path: basePath);
 			ReportActivity(message);
 			MessageBox.Show(this, message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
 			_basePathTextBox.Text = previousBasePath;
@@ -718,7 +718,7 @@ internal sealed class MainForm : Form
 			!BasePathReassignmentDialog.Confirm(this, _currentProjectName, _currentProjectId.Value, basePath))
 		{
 			_basePathTextBox.Text = previousBasePath;
-			CompanionSyncLog.Write("BasePathSave", "cancelled", _currentProjectId, detail: basePath);
+			CompanionSyncLog.Write("BasePathSave", "cancelled", _currentProjectId, path: basePath);
 			return;
 		}
 
@@ -727,7 +727,7 @@ internal sealed class MainForm : Form
 		// the old base may fall inside the new one or the other way round.
 		_settings.SetProjectExternalPaths(_currentProjectId.Value, GetExternalItemPaths(_currentItems));
 		_settings.Save();
-		CompanionSyncLog.Write("BasePathSave", "saved", _currentProjectId, detail: basePath);
+		CompanionSyncLog.Write("BasePathSave", "saved", _currentProjectId, path: basePath);
 		if (!string.IsNullOrWhiteSpace(basePath) && !Directory.Exists(basePath))
 		{
 			ReportActivity($"The saved Base path for {_currentProjectName} is not currently available.");
@@ -790,7 +790,7 @@ internal sealed class MainForm : Form
 				_fileIndexBasePathComplete = false;
 				_fileIndexVersion++;
 				_problemsTextBox.Text = conflictMessage;
-				CompanionSyncLog.Write("ProjectContext", "duplicate_base_path", projectId, detail: _basePathTextBox.Text);
+				CompanionSyncLog.Write("ProjectContext", "duplicate_base_path", projectId, path: _basePathTextBox.Text);
 				return new ProjectContextResult(machineName, true, [], null, null, 0, null, "conflict", conflictMessage, projectId);
 			}
 
