@@ -256,30 +256,30 @@ internal sealed class CompanionSettings
     {
         // Unlike removal, this lets GetFullPath throw on a malformed path.
         var fullPath = Path.GetFullPath(path);
-        if (!ProjectFocusExternalPaths.TryGetValue(projectId, out var relatedPaths))
+        if (!ProjectFocusExternalPaths.TryGetValue(projectId, out var focusPaths))
         {
-            relatedPaths = new List<string>();
-            ProjectFocusExternalPaths[projectId] = relatedPaths;
+            focusPaths = new List<string>();
+            ProjectFocusExternalPaths[projectId] = focusPaths;
         }
 
-        if (relatedPaths.Contains(fullPath, StringComparer.OrdinalIgnoreCase))
+        if (focusPaths.Contains(fullPath, StringComparer.OrdinalIgnoreCase))
         {
             return false;
         }
 
         // Each project keeps at most 120 focus paths; further additions are refused with false.
-        if (relatedPaths.Count >= 120)
+        if (focusPaths.Count >= 120)
         {
             return false;
         }
 
-        relatedPaths.Add(fullPath);
+        focusPaths.Add(fullPath);
         return true;
     }
 
     public bool RemoveProjectFocusExternalPath(int projectId, string path)
     {
-        if (!ProjectFocusExternalPaths.TryGetValue(projectId, out var relatedPaths))
+        if (!ProjectFocusExternalPaths.TryGetValue(projectId, out var focusPaths))
         {
             return false;
         }
@@ -294,10 +294,10 @@ internal sealed class CompanionSettings
             return false;
         }
 
-        var removed = relatedPaths.RemoveAll(candidate =>
+        var removed = focusPaths.RemoveAll(candidate =>
             string.Equals(candidate, fullPath, StringComparison.OrdinalIgnoreCase)) > 0;
         // Drops the key once the list is empty so no empty entries remain.
-        if (relatedPaths.Count == 0)
+        if (focusPaths.Count == 0)
         {
             ProjectFocusExternalPaths.Remove(projectId);
         }
